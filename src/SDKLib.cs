@@ -120,7 +120,7 @@ namespace GalveVio
             b.ReceiveTimeout = TimeSpan.MaxValue; //Set receive timeout to "infitite"
             b.ReaderQuotas.MaxArrayLength = int.MaxValue;
             b.ReaderQuotas.MaxBytesPerRead = int.MaxValue;
-            host = new DuplexChannelFactory<ISDK>(this, b, new EndpointAddress(connectURL)).CreateChannel();
+            host = new DuplexChannelFactory<ISDK>(new InstanceContext(this), b, new EndpointAddress(connectURL)).CreateChannel();
             host.Subscribe();
             ((ICommunicationObject)host).Faulted += faulted;
             // Each new session starts empty, so every live DataRef is registered again under its
