@@ -501,7 +501,7 @@ namespace GalveVio
         public ArmedFailure Activate()
         {
 
-            return null;
+            return ArmedFailure.create(this);
         }
     }
 
