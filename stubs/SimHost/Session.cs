@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Serialization;
-using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 using System.Xml;

@@ -8,9 +8,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 
 namespace GalveVio.Stubs
 {
@@ -144,8 +146,8 @@ namespace GalveVio.Stubs
                     lock (values) update = new Dictionary<int, object> { { channel, values[name] } };
                     session.Send("UpdateDataRefValue", "updates", typeof(Dictionary<int, object>), update, h =>
                     {
-                        h.MessageId = new System.Xml.UniqueId();
-                        h.ReplyTo = new System.ServiceModel.EndpointAddress(System.ServiceModel.EndpointAddress.AnonymousUri);
+                        h.MessageId = new UniqueId();
+                        h.ReplyTo = new EndpointAddress(EndpointAddress.AnonymousUri);
                     });
                 }, null, interval, interval));
             }
