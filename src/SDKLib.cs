@@ -261,7 +261,7 @@ namespace GalveVio
             }
             catch { }
 
-            return true;
+            return false;
         }
 
 

@@ -130,6 +130,13 @@ namespace GalveVio.Tests
 
             DataRef<double> altitude = new DataRef<double>("sim/altitude", connection);
             Assert.Throws<InvalidData>(() => altitude.value = 0.0);
+
+            bool disconnected = false;
+            connection.onDisconnect += () => disconnected = true;
+            fixture.Host.Stop();
+            Until(() => disconnected);
+            Assert.Throws<InvalidData>(() => callsign.value = "LOST");
+            fixture.Host.Start();
         }
 
         [Fact]
