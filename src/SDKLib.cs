@@ -148,8 +148,14 @@ namespace GalveVio
 
         public void Dispose()
         {
-            // Only stops the guard loop, which notices at its next check, up to 500 ms later.
+            // Stops the guard loop, which notices at its next check, up to 500 ms later, and closes
+            // the channel, which ends the host session and its socket.
             disposed = true;
+            if (host != null)
+            {
+                try { ((ICommunicationObject)host).Close(); }
+                catch { ((ICommunicationObject)host).Abort(); }
+            }
         }
 
         internal void Register(DataRef dataRef)
