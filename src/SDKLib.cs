@@ -419,7 +419,7 @@ namespace GalveVio
             int id = host.createArmedFailure(failures.Select(f => f.id).ToArray(), condition);
 
 
-            ArmedFailure newItem = null;
+            ArmedFailure newItem = null, result;
             lock (armedFailures)
             {
                 // A host push may already have added this id before this point. The check prevents
@@ -429,6 +429,7 @@ namespace GalveVio
                     newItem = armedFailures[id] = new ArmedFailure(id, this, condition, false);
                     armedFailures[id].failures = failures;
                 }
+                result = armedFailures[id];
             }
 
             if (newItem != null)
@@ -436,7 +437,7 @@ namespace GalveVio
                 newItem.notify();
             }
 
-            return armedFailures[id];
+            return result;
         }
 
         internal void resetArmedFailure(ArmedFailure armedFailure)
