@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
@@ -40,7 +39,7 @@ namespace GalveVio
         {          
             // The background guard thread keeps the connection up and delivers queued callbacks.
             // It does not keep the process alive.
-            guardThread = new Thread(new ThreadStart(guard));
+            guardThread = new Thread(guard);
             guardThread.IsBackground = true;
             guardThread.Name = "GalberiaConnect guard";
             guardThread.Start();
@@ -299,22 +298,18 @@ namespace GalveVio
 
         public IEnumerable<ArmedFailure> getArmedFailures()
         {
-            IEnumerable<ArmedFailure> failures;
-
             lock (armedFailures)
             {
                 // Returns a copy, so callers can enumerate while the guard thread edits the
                 // dictionary.
-                failures = armedFailures.Values.ToArray();
+                return armedFailures.Values.ToArray();
             }
-
-            return failures;
         }
 
         private void processNewArmedFailures()
         {
 
-            if (newArmedFailuresQueue.Count() == 0) return;
+            if (newArmedFailuresQueue.Count == 0) return;
 
             ArmedFailureData[] afds;
             lock (newArmedFailuresQueue)
@@ -533,7 +528,7 @@ namespace GalveVio
             if (time != null)
             {
                 // The cast truncates toward zero. A time in the past gives a negative count.
-                seconds = (int)((DateTime)time).Subtract(System.DateTime.Now).TotalSeconds;
+                seconds = (int)((DateTime)time).Subtract(DateTime.Now).TotalSeconds;
             }
         }
     }
@@ -630,7 +625,7 @@ namespace GalveVio
             {
                 // Rebuilds time from seconds using the local clock, so a received condition shows
                 // the client's time.
-                condition.time = System.DateTime.Now.AddSeconds((double)condition.seconds);
+                condition.time = DateTime.Now.AddSeconds((double)condition.seconds);
             }
         }
 
@@ -795,7 +790,7 @@ namespace GalveVio
             // An unboxing cast, so T must match the exact runtime type sent by the host, or an
             // InvalidCastException is thrown.
             get { return (T)base.value; }
-            set { base.value = (Object)value; }
+            set { base.value = value; }
         }
     }
 
