@@ -20,7 +20,7 @@ namespace GalveVio
         private Failure[] failures = new Failure[] { };
         private bool disposed;
         private Thread guardThread;
-        private AutoResetEvent workLock = new AutoResetEvent(false);
+        private AutoResetEvent workSignal = new AutoResetEvent(false);
         private string connectURL;
         private Object connectLock = new Object();
 
@@ -45,7 +45,7 @@ namespace GalveVio
             guardThread.Start();
         }
 
-        private int count = 0;
+        private int nextChannel = 0;
         
 
         public void Connect()
@@ -79,7 +79,7 @@ namespace GalveVio
 
         /// <summary>
         /// Each pass reconnects if needed, then waits up to 500 ms or until a callback sets
-        /// workLock, then drains both callback queues.
+        /// workSignal, then drains both callback queues.
         /// </summary>
         private void guard()
         {
@@ -100,7 +100,7 @@ namespace GalveVio
 
                 // Returns early when a callback queues work, so updates are not held for the full
                 // 500 ms.
-                workLock.WaitOne(500);
+                workSignal.WaitOne(500);
 
                 processNewArmedFailures();
                 processDataRefUpdates();
@@ -162,7 +162,7 @@ namespace GalveVio
             lock (dataRefs)
             {
                 // Channel numbers keep rising and are never reused after unRegister.
-                dataRef.channel = count++;
+                dataRef.channel = nextChannel++;
                 dataRefs[dataRef.channel] = dataRef;
             }
 
@@ -228,7 +228,7 @@ namespace GalveVio
                 dataRefUpdates.Enqueue(updates);
             }
 
-            workLock.Set();
+            workSignal.Set();
         }
 
 
@@ -383,7 +383,7 @@ namespace GalveVio
                 newArmedFailuresQueue.Enqueue(data);
             }
 
-            workLock.Set();
+            workSignal.Set();
         }
 
         public void pushAllFailures(Failure[] failures)
@@ -391,7 +391,7 @@ namespace GalveVio
             foreach (Failure f in failures)
             {
                 // ArmedFailure.create reaches the connection through this back-reference.
-                f.host = this;
+                f.connection = this;
             }
 
             this.failures = failures;
@@ -497,7 +497,7 @@ namespace GalveVio
         [DataMember]
         public string groupMember { get; set; }
 
-        internal GalbeRiaConnect host;
+        internal GalbeRiaConnect connection;
 
 
         public ArmedFailure Activate()
@@ -603,12 +603,12 @@ namespace GalveVio
             }
             // Uses the first failure's connection for all of them. The back-reference is set only
             // by pushAllFailures, so the failures must come from getFailures.
-            return failures[0].host.createArmedFailure(condition, failures);
+            return failures[0].connection.createArmedFailure(condition, failures);
         }
 
-        public static ArmedFailure create(FailureCondition condition, Failure failures)
+        public static ArmedFailure create(FailureCondition condition, Failure failure)
         {
-            return create(condition, new Failure[] { failures });
+            return create(condition, new Failure[] { failure });
         }
 
 
@@ -635,9 +635,9 @@ namespace GalveVio
         }
 
 
-        public static ArmedFailure create(Failure failures)
+        public static ArmedFailure create(Failure failure)
         {
-            return create(null, new Failure[] { failures });
+            return create(null, new Failure[] { failure });
         }
 
         public void Reset()
